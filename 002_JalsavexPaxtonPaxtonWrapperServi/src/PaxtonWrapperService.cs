@@ -8,6 +8,8 @@ namespace Jalsavex.Paxton.PaxtonWrapperService  {
   /// Windows service implementation of the PaxtonWrapper.
   /// </summary>
   partial class PaxtonWrapperService : ServiceBase {
+    private PaxtonWrapper.PaxtonWrapper d_wrapper;
+
     public PaxtonWrapperService() {
       ServiceName = "PaxtonWrapper Service";
       EventLog.Log = "Application";
