@@ -145,6 +145,7 @@ namespace Jalsavex.Paxton.PaxtonWrapper
             // Handlers are attached to the current client. Every path that reaches this call after
             // a reconnect has first replaced d_net2 with a new client.
             d_net2.Net2AccessEvent += new OemClient.Net2AcuEventHandler(OnACUEvent);
+            d_net2.Net2DoorStatusChangedEvent += new OemClient.Net2AcuEventHandler(OnACUStatusChange);
             d_net2.Net2ServerDisconnected += new OemClient.Net2ServerDisconnectedHandler(OnNet2ServerDisconnect);
             d_net2.Net2ServerReconnected += new OemClient.Net2ServerReconnectedHandler(OnNet2ServerReconnect);
             monitorDoors();
@@ -516,6 +517,7 @@ namespace Jalsavex.Paxton.PaxtonWrapper
                         err = "Unable to monitor events from ACU " + DoorsDictionary[i];
                         Logger.Log(LogLevel.Warning, err);
                     }
+                    d_net2.MonitorAcuStatus(i);
                 }
             }
             catch (Exception)
@@ -1040,6 +1042,10 @@ namespace Jalsavex.Paxton.PaxtonWrapper
         /// = 18.
         /// </summary>
         public List<UserInfo> d_users = new List<UserInfo>();
+        protected UserListPayload()
+        {
+            Size = 2;
+        }
         public UserListPayload(IUsers data)
         {
             Size = 2;
