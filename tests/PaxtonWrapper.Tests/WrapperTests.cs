@@ -125,14 +125,17 @@ namespace Jalsavex.Paxton.PaxtonWrapper.Tests
         }
 
         [Fact]
-        public void Door_status_change_reaches_DSS_as_event_0()
+        public void Door_status_changes_reach_DSS_as_event_0()
         {
             Site.Settings();
             using (Site site = new Site())
             {
                 site.Connect();
+                // Two doors' updates queued together are both sent: they are not the same event.
                 site.Fire("status 1002 5", "Status of Back door");
+                site.Fire("status 1003 5", "Status of Store room");
                 Assert.Equal("0 5 1002 Back door", site.NextEvent());
+                Assert.Equal("0 5 1003 Store room", site.NextEvent());
             }
         }
 
@@ -152,7 +155,7 @@ namespace Jalsavex.Paxton.PaxtonWrapper.Tests
                 from = Site.LogLength;
                 site.StopNet2();
                 site.StartNet2();
-                Assert.True(Site.Logged(from, "Connected to net2 service...", 30));
+                Assert.True(Site.Logged(from, "Register for events and status updates for ACU #1003", 30));
                 site.Fire("event 1002 21", "Event 1:");
                 Assert.Equal("1 21 1002 Back door", site.NextEvent());
             }
