@@ -66,9 +66,10 @@ namespace Jalsavex.Paxton.PaxtonWrapper
         public bool handleEvent(EventPayload ev)
         {
             bool sent = false;
+            byte[] data = ev.GetBytes();
             foreach (DSSConnection connection in d_connections)
             {
-                if (connection.Connected && connection.send(DSSConnection.EVENT, ev.GetBytes(), ev.Size))
+                if (connection.Connected && connection.send(DSSConnection.EVENT, data, data.Length))
                 {
                     sent = true;
                 }

@@ -24,8 +24,8 @@ namespace Jalsavex.Paxton.PaxtonWrapper.Tests
         public const int Net2Port = 18025, DSSPort = 18026;
         public static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
         public static readonly string Log = Path.Combine(Folder, "PaxtonWrapper.log");
-        public readonly BlockingCollection<string> Net2Output = new BlockingCollection<string>();
-        public PaxtonWrapper Wrapper;
+        readonly BlockingCollection<string> Net2Output = new BlockingCollection<string>();
+        PaxtonWrapper Wrapper;
         Process d_net2;
         TcpListener d_listener;
         NetworkStream d_dss;
