@@ -90,7 +90,7 @@ namespace Jalsavex.Paxton.PaxtonWrapperService  {
     private void AfterInstallComplete(object sender, InstallEventArgs e) {
       // Starts the service straight after installation so it need not wait for a reboot despite
       // the automatic start type.
-      ServiceController serviceController = new ServiceController("PaxtonWrapper Service");
+      using (ServiceController serviceController = new ServiceController("PaxtonWrapper Service"))
       if (serviceController.Status != ServiceControllerStatus.Running)
       {
           serviceController.Start();
