@@ -14,11 +14,11 @@ namespace Jalsavex.Paxton.PaxtonWrapper
         {
             foreach (KeyValuePair<int, string> x in doors.DoorsDictionary())
             {
-                UserInfo d_door = new UserInfo();
-                d_door.UserId = x.Key;
-                d_door.Name = x.Value;
-                Size += 4 + 2 + d_door.Name.Length;
-                d_users.Add(d_door);
+                UserInfo door = new UserInfo();
+                door.UserId = x.Key;
+                door.Name = x.Value;
+                Size += 4 + 2 + door.Name.Length;
+                d_users.Add(door);
             }
         }
     }

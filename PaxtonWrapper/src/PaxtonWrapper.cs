@@ -30,7 +30,7 @@ namespace Jalsavex.Paxton.PaxtonWrapper
             // Intervals are read from the registry only once, here. Later registry changes take
             // effect only when a new wrapper is created.
             d_connection_check_timer = new System.Timers.Timer(ConnectionCheckInterval * 1000);
-            d_connection_check_timer.Elapsed += new ElapsedEventHandler(d_connection_validation_Elapsed);
+            d_connection_check_timer.Elapsed += new ElapsedEventHandler(d_connection_check_timer_Elapsed);
             Logger.Log(String.Format("Connection check interval: {0} seconds", ConnectionCheckInterval));
 
             d_repeat_timer = new System.Timers.Timer(RepeatEventInterval * 1000);
@@ -202,7 +202,7 @@ namespace Jalsavex.Paxton.PaxtonWrapper
             return d_connections.AtLeastOneConnected;
         }
 
-        private void d_connection_validation_Elapsed(object sender, ElapsedEventArgs e)
+        private void d_connection_check_timer_Elapsed(object sender, ElapsedEventArgs e)
         {
             Logger.Log("Connection validation...");
             // A null client means it failed, was dropped for re-authentication, or was disposed
@@ -1052,11 +1052,11 @@ namespace Jalsavex.Paxton.PaxtonWrapper
             Dictionary<int, IUserView> users = data.UsersList();
             foreach (KeyValuePair<int, IUserView> x in users)
             {
-                UserInfo d_user = new UserInfo();
-                d_user.UserId = x.Value.UserId;
-                d_user.Name = x.Value.Surname + ", " + x.Value.FirstName;
-                Size += 4 + 2 + d_user.Name.Length;
-                d_users.Add(d_user);
+                UserInfo user = new UserInfo();
+                user.UserId = x.Value.UserId;
+                user.Name = x.Value.Surname + ", " + x.Value.FirstName;
+                Size += 4 + 2 + user.Name.Length;
+                d_users.Add(user);
             }
         }
         public byte[] GetBytes()
