@@ -223,7 +223,7 @@ namespace Jalsavex.Paxton.PaxtonWrapper
                     // Reconnects when the server has not been checked for longer than the
                     // heartbeat interval. For example, with the default of 120 seconds, a last
                     // check at 10:00:00 seen at 10:02:01 forces a full reconnect.
-                    if (d_net2.ServerLastChecked < DateTime.Now.Subtract(TimeSpan.FromSeconds((double)Net2HeartbeatReconnectInterval))) // need to reconnect to net2
+                    if (d_net2.ServerLastChecked < DateTime.Now.Subtract(TimeSpan.FromSeconds(Net2HeartbeatReconnectInterval))) // need to reconnect to net2
                     {
                         Logger.Log(LogLevel.Warning, "net2 service heartbeat failure. Attempting reconnect...");
                         d_repeat_timer.Stop();
@@ -504,7 +504,6 @@ namespace Jalsavex.Paxton.PaxtonWrapper
             {
                 IDoors doors = d_net2.ViewDoors();
                 Dictionary<int, string> DoorsDictionary = doors.DoorsDictionary();
-                string err;
                 foreach (int i in DoorsDictionary.Keys)
                 {
                     Logger.Log("Register for events and status updates for ACU #" + i);
@@ -514,8 +513,7 @@ namespace Jalsavex.Paxton.PaxtonWrapper
                     d_net2.StopMonitoringAcuStatus(i);
                     if (!d_net2.MonitorAcu(i))
                     {
-                        err = "Unable to monitor events from ACU " + DoorsDictionary[i];
-                        Logger.Log(LogLevel.Warning, err);
+                        Logger.Log(LogLevel.Warning, "Unable to monitor events from ACU " + DoorsDictionary[i]);
                     }
                     d_net2.MonitorAcuStatus(i);
                 }
@@ -847,7 +845,7 @@ namespace Jalsavex.Paxton.PaxtonWrapper
                         if (key != null)
                         {
                             // Values below 30 seconds are raised to 30. The default is 120.
-                            Int32 i = ((Int32)key.GetValue("HeartbeatFailureInterval", 120));
+                            Int32 i = ((Int32)key.GetValue("HeartbeatFailureInterval", DEFAULT));
                             if (i < 30)
                             {
                                 i = 30;
@@ -875,7 +873,7 @@ namespace Jalsavex.Paxton.PaxtonWrapper
                     {
                         if (key != null)
                         {
-                            Int32 i = ((Int32)key.GetValue("LastEventIDReceived", 0));
+                            Int32 i = ((Int32)key.GetValue("LastEventIDReceived", DEFAULT));
                             // Negative stored values read as 0.
                             if (i < 1)
                             {
@@ -913,7 +911,7 @@ namespace Jalsavex.Paxton.PaxtonWrapper
                     {
                         if (key != null)
                         {
-                            Int32 i = ((Int32)key.GetValue("LastEventIDSent", 0));
+                            Int32 i = ((Int32)key.GetValue("LastEventIDSent", DEFAULT));
                             // Negative stored values read as 0, which GetMissedEvents treats as a
                             // first run.
                             if (i < 1)
@@ -950,11 +948,11 @@ namespace Jalsavex.Paxton.PaxtonWrapper
                     {
                         if (key != null)
                         {
-                            Int32 i = ((Int32)key.GetValue("Net2Port", 8025));
+                            Int32 i = ((Int32)key.GetValue("Net2Port", DEFAULT));
                             // Zero or negative ports fall back to 8025.
                             if (i < 1)
                             {
-                                i = 8025;
+                                i = DEFAULT;
                             }
                             return i;
                         }
@@ -979,11 +977,11 @@ namespace Jalsavex.Paxton.PaxtonWrapper
                     {
                         if (key != null)
                         {
-                            String s = ((String)key.GetValue("Net2Server", "localhost"));
+                            String s = ((String)key.GetValue("Net2Server", DEFAULT));
                             // An empty value falls back to localhost.
                             if (s.Length == 0)
                             {
-                                s = "localhost";
+                                s = DEFAULT;
                             }
                             return s;
                         }
